@@ -166,6 +166,12 @@ phtok);
        ------------------------------------------------------------------------------*/
         private static void LoadResToFile()
         {
+            foreach (string filename in new string[] { "WinRing0.sys", "WinRing0x64.sys", "WinRing0.License.txt" })
+            {
+                byte[] ba = ExtractResource(filename);
+                if (ba != null)
+                    System.IO.File.WriteAllBytes(filename, ba);
+            }
         }
 
         /*------------------------------------------------------------------------------
