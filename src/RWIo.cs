@@ -80,17 +80,21 @@ namespace IxriVex
         Description:     // Send one command byte, and its data byte if it has one, to the EC
         Input:           // cmd, data
         ------------------------------------------------------------------------------*/
-        private static void EC_Command(Byte cmd)
+        private static void EC_Write(UInt16 port, Byte value)
         {
             while ((ols.ReadIoPortByte(EC_CMD_PORT) & 0x02) != 0) ;
-            ols.WriteIoPortByte(EC_CMD_PORT, cmd);
+            ols.WriteIoPortByte(port, value);
+        }
+
+        private static void EC_Command(Byte cmd)
+        {
+            EC_Write(EC_CMD_PORT, cmd);
         }
 
         private static void EC_Command(Byte cmd, Byte data)
         {
-            EC_Command(cmd);
-            while ((ols.ReadIoPortByte(EC_CMD_PORT) & 0x02) != 0) ;
-            ols.WriteIoPortByte(EC_DATA_PORT, data);
+            EC_Write(EC_CMD_PORT, cmd);
+            EC_Write(EC_DATA_PORT, data);
         }
 
         /*------------------------------------------------------------------------------
