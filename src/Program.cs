@@ -476,9 +476,9 @@ phtok);
                 try
                 {
                     UInt32 i;
-                    // Until the chip is identified this is only a starting value. The ITE branch
-                    // replaces it with 1024 times the detected flash size, and the other branch
-                    // sets it to 256 KB again before erasing.
+                    // Until the chip is identified this is only a starting value. On an ITE part
+                    // the erase replaces it with 1024 times the detected flash size, and the other
+                    // branch sets it to 256 KB again before erasing.
                     UInt32 End_Address = 0x040000; /* 256KB */
                     Byte Read_bdata = 0;
 
@@ -527,6 +527,8 @@ phtok);
                         RWIo.vSendSPICommand(0x05);
                         while ((RWIo.BReadByteFromSPI() & 0x01) == 0x01) ;
                         RWIo.vEnterFollowMode();
+                        if (id0 == ITEID0)
+                            End_Address = 1024 * ITE_Flash_size;
                     }
                     else
                     {

@@ -156,10 +156,14 @@ public class FlashTests : IDisposable
     public void EraseAllEcErasesWholeChipWithoutModelCheck()
     {
         byte[] image = Image(0x40000);
-        Part("ecflash.bin", 0x40000, 0x00);
-        string output = Run("ECSTUB_SSID=6500", "ec.bin", "0", "0", "FFFF", "ERASEALLEC");
-        Assert.Contains("Update ec.bin file ok!", output);
-        Assert.Equal(image, File.ReadAllBytes(PathOf("ecflash.bin")));
+        // A 128 KB ITE part is programmed and verified over its own size only.
+        foreach (int size in new[] { 0x40000, 0x20000 })
+        {
+            Part("ecflash.bin", size, 0x00);
+            string output = Run("ECSTUB_SSID=6500", "ec.bin", "0", "0", "FFFF", "ERASEALLEC");
+            Assert.Contains("Update ec.bin file ok!", output);
+            Assert.Equal(image.Take(size), File.ReadAllBytes(PathOf("ecflash.bin")));
+        }
     }
 
     [Fact]
