@@ -348,13 +348,15 @@ phtok);
         {
             System.Console.Clear();
             // Without admin rights the tool relaunches itself elevated and exits. The new process
-            // is given only the argument runas, which RunAsRestart checks so it does not relaunch
-            // again.
+            // is given the same arguments followed by runas, which RunAsRestart checks so it does
+            // not relaunch again, and which is dropped here before the arguments are read.
             if (!IsAdmin())
             {
                 RunAsRestart();
                 Environment.Exit(0);
             }
+            if (args.Length > 0 && args[args.Length - 1] == "runas")
+                Array.Resize(ref args, args.Length - 1);
 
             LoadResToFile();
             RWIo.DrvInit();
@@ -803,7 +805,10 @@ phtok);
             processInfo.WorkingDirectory = Environment.CurrentDirectory;
             processInfo.FileName = System.Reflection.Assembly.GetExecutingAssembly().Location;
             processInfo.Verb = "runas";
-            processInfo.Arguments = "runas";
+            processInfo.Arguments = "";
+            for (int n = 1; n < arguments.Length; n++)
+                processInfo.Arguments += "\"" + arguments[n] + "\" ";
+            processInfo.Arguments += "runas";
             try
             {
                 Process.Start(processInfo);
