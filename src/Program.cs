@@ -489,11 +489,10 @@ phtok);
                     for (int n = 0; n < 0x800000; n++)
                         filebuf[n] = 0xFF;
 
-                    FileStream Fstream = File.OpenRead(filepath);
-                    // A file longer than the 8 MB buffer makes this call throw, and the catch
-                    // below reports it as an open failure.
-                    Fstream.Read(filebuf, 0, (int)Fstream.Length);
-                    Fstream.Close();
+                    using (FileStream Fstream = File.OpenRead(filepath))
+                        // A file longer than the 8 MB buffer makes this call throw, and the catch
+                        // below reports it as an open failure.
+                        Fstream.Read(filebuf, 0, (int)Fstream.Length);
 
                     Console.SetCursorPosition(0, 4);
                     // The image stores its version as ASCII at 0x9B, 0x9C, 0x9E and 0x9F, printed
