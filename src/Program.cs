@@ -267,10 +267,10 @@ phtok);
                             break;
                     }
                     break;
-                case 0xFF: /* ITE */
+                case ITEID0: /* ITE */
                     switch (val2)
                     {
-                        case 0xFF:
+                        case ITEID1:
                             switch (val3)
                             {
                                 case 0xFE:  /* ITE command */
