@@ -76,9 +76,9 @@ namespace IxriVex
         }
 
         /*------------------------------------------------------------------------------
-        Function:        // EC_Command
-        Description:     // Send one command byte, and its data byte if it has one, to the EC
-        Input:           // cmd, data
+        Function:        // EC_Write / EC_Command
+        Description:     // Wait for the EC input buffer, then write; send a command byte and its data byte if any
+        Input:           // port, value / cmd, data
         ------------------------------------------------------------------------------*/
         private static void EC_Write(UInt16 port, Byte value)
         {
