@@ -478,8 +478,8 @@ phtok);
                 try
                 {
                     UInt32 i;
-                    // Until the chip is identified this is only a starting value. On an ITE part
-                    // the erase replaces it with 1024 times the detected flash size, and the other
+                    // Until the chip is identified this is only a starting value. An ITE part
+                    // replaces it with 1024 times the detected flash size, and the other erase
                     // branch sets it to 256 KB again before erasing.
                     UInt32 End_Address = 0x040000; /* 256KB */
                     Byte Read_bdata = 0;
@@ -515,6 +515,10 @@ phtok);
                         RWIo.vSelectExternal_flash();
                     /* to read SPI Manufacturer */
                     show_spi_id();
+                    if (id0 == ITEID0)
+                        // The size is in kilobytes, so a 192 KB part gives 1024 * 192 = 196608
+                        // bytes to erase, program and verify.
+                        End_Address = 1024 * ITE_Flash_size;
 
                     if (allerase)
                     {
@@ -528,16 +532,11 @@ phtok);
                         RWIo.vSendSPICommand(0x05);
                         while ((RWIo.BReadByteFromSPI() & 0x01) == 0x01) ;
                         RWIo.vEnterFollowMode();
-                        if (id0 == ITEID0)
-                            End_Address = 1024 * ITE_Flash_size;
                     }
                     else
                     {
                         if (id0 == ITEID0)
                         {
-                            // The size is in kilobytes, so a 192 KB part gives 1024 * 192 = 196608
-                            // bytes to erase, program and verify.
-                            End_Address = 1024 * ITE_Flash_size;
                             for (i = 0; i < End_Address; i += 1024)
                             {   /* Erase 1K Bytes */
                                 RWIo.vEnterFollowMode();
